@@ -40,7 +40,7 @@ namespace Soldato.Web.Configuration.Encryption {
             }
 
             // Start building page
-            var html = new XhtmlTextWriter(context.Response.Output);
+            var html = new HtmlTextWriter(context.Response.Output);
             var splittedPage = Resources.PageTemplate.Replace("$stylesheet", GetStyleSheetUrl()).Split(new[] { SPLITTER }, StringSplitOptions.None);
             html.Write(splittedPage[0]);
 
@@ -133,7 +133,8 @@ namespace Soldato.Web.Configuration.Encryption {
             }
 
             // Write section groups
-            foreach (ConfigurationSectionGroup subGroup in group.SectionGroups) {
+            foreach (string subGroupName in group.SectionGroups.Keys) {
+                var subGroup = group.SectionGroups[subGroupName];
                 html.AddAttribute(HtmlTextWriterAttribute.Class, "group");
                 html.RenderBeginTag(HtmlTextWriterTag.Tr);
                 html.AddAttribute(HtmlTextWriterAttribute.Class, "idl" + indentLevel);
