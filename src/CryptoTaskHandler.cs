@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Web.Configuration;
@@ -14,6 +15,7 @@ namespace Soldato.Web.Configuration.Encryption {
         // Constants
         private const string PROVIDER_NAME = "DataProtectionConfigurationProvider";
         private const string SPLITTER = "<!--|-->";
+        private const string TOKEN_COOKIE_NAME = "CryptoTaskToken";
         private static readonly string[] NON_ENCRYPTABLE_SECTIONS = new[] { "processModel", "runtime", "mscorlib",  "startup", "system.runtime.remoting", "configProtectedData", "satelliteassemblies", "cryptographySettings", "cryptoNameMapping", "cryptoClasses" };
 
         // Properties
@@ -44,9 +46,19 @@ namespace Soldato.Web.Configuration.Encryption {
             var splittedPage = Resources.PageTemplate.Replace("$stylesheet", GetStyleSheetUrl()).Split(new[] { SPLITTER }, StringSplitOptions.None);
             html.Write(splittedPage[0]);
 
+            // Get the token that switch links carry against forged requests, or issue one in a cookie
+            var tokenCookie = context.Request.Cookies[TOKEN_COOKIE_NAME];
+            var token = tokenCookie == null ? "" : tokenCookie.Value;
+            if (token.Length == 0) {
+                var bytes = new byte[16];
+                using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
+                token = BitConverter.ToString(bytes).Replace("-", "");
+                context.Response.Cookies.Add(new HttpCookie(TOKEN_COOKIE_NAME, token) { HttpOnly = true });
+            }
+
             // Handle crypto switch
             string sectionName = context.Request.QueryString["switch"];
-            if (!String.IsNullOrEmpty(sectionName)) {
+            if (!String.IsNullOrEmpty(sectionName) && context.Request.QueryString["token"] == token) {
                 try {
                     var section = webConfig.GetSection(sectionName);
                     if (section.SectionInformation.IsProtected) {
@@ -71,7 +83,7 @@ namespace Soldato.Web.Configuration.Encryption {
             html.Write(splittedPage[1]);
 
             // Write sections
-            ProcessSectionGroup(html, webConfig.RootSectionGroup, 0);
+            ProcessSectionGroup(html, webConfig.RootSectionGroup, 0, token);
 
             // Close document
             html.Write(splittedPage[2]);
@@ -80,7 +92,7 @@ namespace Soldato.Web.Configuration.Encryption {
 
         // Private methods
 
-        private static void ProcessSectionGroup(HtmlTextWriter html, ConfigurationSectionGroup group, int indentLevel) {
+        private static void ProcessSectionGroup(HtmlTextWriter html, ConfigurationSectionGroup group, int indentLevel, string token) {
             // Write sections
             foreach (ConfigurationSection section in group.Sections) {
                 // Skip 'definitionOnly' sections
@@ -110,7 +122,7 @@ namespace Soldato.Web.Configuration.Encryption {
                         html.Write(Resources.SectionStatusEncrypted);
                         html.RenderEndTag();
                         html.RenderBeginTag(HtmlTextWriterTag.Td);
-                        html.AddAttribute(HtmlTextWriterAttribute.Href, "?switch=" + sectionInfo.SectionName);
+                        html.AddAttribute(HtmlTextWriterAttribute.Href, "?switch=" + sectionInfo.SectionName + "&token=" + token);
                         html.RenderBeginTag(HtmlTextWriterTag.A);
                         html.Write(Resources.OperationDecrypt);
                         html.RenderEndTag();
@@ -121,7 +133,7 @@ namespace Soldato.Web.Configuration.Encryption {
                         html.Write(Resources.SectionStatusOpen);
                         html.RenderEndTag();
                         html.RenderBeginTag(HtmlTextWriterTag.Td);
-                        html.AddAttribute(HtmlTextWriterAttribute.Href, "?switch=" + sectionInfo.SectionName);
+                        html.AddAttribute(HtmlTextWriterAttribute.Href, "?switch=" + sectionInfo.SectionName + "&token=" + token);
                         html.RenderBeginTag(HtmlTextWriterTag.A);
                         html.Write(Resources.OperationEncrypt);
                         html.RenderEndTag();
@@ -143,7 +155,7 @@ namespace Soldato.Web.Configuration.Encryption {
                 html.Write(PrettyPrintName(subGroup.SectionGroupName));
                 html.RenderEndTag();
                 html.RenderEndTag();
-                ProcessSectionGroup(html, subGroup, indentLevel + 1);
+                ProcessSectionGroup(html, subGroup, indentLevel + 1, token);
             }
         }
 

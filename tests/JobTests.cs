@@ -20,7 +20,8 @@ namespace Soldato.Web.Configuration.Encryption.Tests {
             using (var web = new WebClient()) {
                 try {
                     var page = GetWhenUp(web, url);
-                    Assert.Contains("<th class=\"idl0\">appSettings</th><td>Open</td><td><a href=\"?switch=appSettings\">Encrypt</a></td>", page);
+                    var token = Regex.Match(web.ResponseHeaders["Set-Cookie"], "CryptoTaskToken=(\\w+)").Groups[1].Value;
+                    Assert.Contains("<th class=\"idl0\">appSettings</th><td>Open</td><td><a href=\"?switch=appSettings&amp;token=" + token + "\">Encrypt</a></td>", page);
                     Assert.Contains("<th class=\"idl0\">runtime</th><td colspan=\"2\">Not encryptable</td>", page);
                     Assert.Matches("<th class=\"idl0\" colspan=\"3\">system.web</th>\\s*</tr><tr class=\"section\">\\s*<th class=\"idl1\">\\w+</th><td>", page);
 
@@ -28,7 +29,9 @@ namespace Soldato.Web.Configuration.Encryption.Tests {
                     Assert.Equal("text/css", web.ResponseHeaders["Content-Type"]);
                     Assert.Contains("tr.group", css);
 
-                    Assert.Contains("<p class=\"error\">The section could not be switched: ", web.DownloadString(url + "?switch=NoSuchSection"));
+                    web.Headers[HttpRequestHeader.Cookie] = "CryptoTaskToken=" + token;
+                    Assert.DoesNotContain("class=\"error\"", web.DownloadString(url + "?switch=NoSuchSection"));
+                    Assert.Contains("<p class=\"error\">The section could not be switched: ", web.DownloadString(url + "?switch=NoSuchSection&token=" + token));
                 }
                 finally {
                     Process.Start("kill", server.Id.ToString()).WaitForExit();
