@@ -22,6 +22,7 @@ namespace Soldato.Web.Configuration.Encryption.Install {
             catch (Exception ex) {
                 Console.WriteLine("Failed!");
                 Console.WriteLine(ex);
+                throw;
             }
         }
 
@@ -41,6 +42,7 @@ namespace Soldato.Web.Configuration.Encryption.Install {
             catch (Exception ex) {
                 Console.WriteLine("Failed!");
                 Console.WriteLine(ex);
+                throw;
             }
         }
     }
